@@ -6,6 +6,7 @@ using Velreza.Result;
 using Velreza.Result.Errors;
 
 namespace Velreza.Time;
+using Result = Velreza.Result.Result;
 
 /// <summary>
 /// Holds one named database in memory. Every read and write of the maps below happens under _gate,
@@ -54,14 +55,14 @@ internal sealed class InMemoryTimeSession : ITimeSession
                 Key,
                 string.Empty,
                 ActiveSeriesCount: _seriesIdByCanonicalKey.Count,
-                SampleRowCount: _samplesBySeriesId.Values.Sum(list => (long)list.Count),
-                EventTableCount: _schemaByTableId.Count,
-                EventRowCount: _eventsByTableId.Values.Sum(list => (long)list.Count),
-                FreelistPageCount: 0,
-                TailByteOffset: 0,
-                MaxActiveSeriesLimit: _maxActiveSeries,
-                SchemaVersionLow: 0,
-                SchemaVersionHigh: 0);
+                TotalSampleCount: _samplesBySeriesId.Values.Sum(list => (long)list.Count),
+                ActiveEventTableCount: _schemaByTableId.Count,
+                TotalEventCount: _eventsByTableId.Values.Sum(list => (long)list.Count),
+                PrimaryLengthBytes: 0,
+                WalLengthBytes: 0,
+                MaxActiveSeries: _maxActiveSeries,
+                PrimaryFormatVersion: 0,
+                WalFormatVersion: 0);
 
             return Result.Success(r);
         }

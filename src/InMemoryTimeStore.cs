@@ -3,6 +3,7 @@ using Velreza.Result;
 using Velreza.Result.Errors;
 
 namespace Velreza.Time;
+using Result = Velreza.Result.Result;
 
 /// <summary>
 /// In-memory <see cref="ITimeStore"/> for tests and reference semantics.
