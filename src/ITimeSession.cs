@@ -18,8 +18,14 @@ public interface ITimeSession : IDisposable
     /// </summary>
     Result<ulong> RegisterSeries(TimeSeriesKey key);
 
+    /// <summary>
+    /// Appends one sample; a NaN or infinite value is refused.
+    /// </summary>
     Result AppendSample(ulong seriesId, long timestampUnixNanos, double value);
 
+    /// <summary>
+    /// Appends the samples, or none of them when one value is NaN or infinite.
+    /// </summary>
     Result AppendSampleBatch(ulong seriesId, IReadOnlyList<TimeSample> samples);
 
     /// <summary>
