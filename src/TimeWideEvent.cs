@@ -1,7 +1,7 @@
 namespace Velreza.Time;
 
 /// <summary>
-/// Event row returned by Time.NET read APIs.
+/// Event row returned by the event read APIs.
 /// </summary>
 /// <param name="EventId">Event row identifier in the target table.</param>
 /// <param name="TimestampUnixNanos">Event timestamp expressed as Unix nanoseconds.</param>
