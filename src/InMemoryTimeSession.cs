@@ -77,7 +77,7 @@ internal sealed class InMemoryTimeSession : ITimeSession
         ArgumentNullException.ThrowIfNull(key);
         if (string.IsNullOrWhiteSpace(key.MetricName))
         {
-            return Result.Error<ulong>(TimeErrors.Error("Metric name is required.", "TM_INVALID_ARGUMENT"));
+            return Result.Error<ulong>(TimeErrors.Error("Metric name is required.", TimeErrors.InvalidArgument));
         }
 
         // Canonicalize runs outside the lock because it reads only the caller's key.
@@ -96,7 +96,7 @@ internal sealed class InMemoryTimeSession : ITimeSession
             {
                 return Result.Error<ulong>(TimeErrors.Error(
                     $"Active series limit reached ({_maxActiveSeries}).",
-                    "TM_INVALID_ARGUMENT"));
+                    TimeErrors.InvalidArgument));
             }
 
             var id = _nextSeriesId++;
@@ -122,7 +122,7 @@ internal sealed class InMemoryTimeSession : ITimeSession
         {
             if (!_samplesBySeriesId.TryGetValue(seriesId, out var list))
             {
-                return Result.Error(TimeErrors.Error($"Series {seriesId} was not found.", "TM_NOT_FOUND"));
+                return Result.Error(TimeErrors.Error($"Series {seriesId} was not found.", TimeErrors.NotFound));
             }
 
             list.Add(new TimeSample(timestampUnixNanos, value));
@@ -150,7 +150,7 @@ internal sealed class InMemoryTimeSession : ITimeSession
         {
             if (!_samplesBySeriesId.TryGetValue(seriesId, out var list))
             {
-                return Result.Error(TimeErrors.Error($"Series {seriesId} was not found.", "TM_NOT_FOUND"));
+                return Result.Error(TimeErrors.Error($"Series {seriesId} was not found.", TimeErrors.NotFound));
             }
 
             // Samples are appended in the order given and duplicates are kept; nothing here sorts
@@ -172,7 +172,7 @@ internal sealed class InMemoryTimeSession : ITimeSession
             {
                 return Result.Error<IReadOnlyList<TimeSample>>(TimeErrors.Error(
                     $"Series {seriesId} was not found.",
-                    "TM_NOT_FOUND"));
+                    TimeErrors.NotFound));
             }
 
             // Both the sample and event queries pass the caller's limit through
@@ -203,7 +203,7 @@ internal sealed class InMemoryTimeSession : ITimeSession
             {
                 return Result.Error<TimeSample?>(TimeErrors.Error(
                     $"Series {seriesId} was not found.",
-                    "TM_NOT_FOUND"));
+                    TimeErrors.NotFound));
             }
 
             if (list.Count == 0)
@@ -258,7 +258,7 @@ internal sealed class InMemoryTimeSession : ITimeSession
             {
                 return Result.Error<ulong>(TimeErrors.Error(
                     $"Event table {tableId} was not found.",
-                    "TM_NOT_FOUND"));
+                    TimeErrors.NotFound));
             }
 
             // Only the number of cells is checked against the schema; each cell's type is not
@@ -267,7 +267,7 @@ internal sealed class InMemoryTimeSession : ITimeSession
             {
                 return Result.Error<ulong>(TimeErrors.Error(
                     $"Expected {schema.Fields.Count} cell(s) but got {cells.Count}.",
-                    "TM_INVALID_ARGUMENT"));
+                    TimeErrors.InvalidArgument));
             }
 
             var eventId = _nextEventIdByTableId[tableId]++;
@@ -290,7 +290,7 @@ internal sealed class InMemoryTimeSession : ITimeSession
             {
                 return Result.Error<IReadOnlyList<TimeWideEvent>>(TimeErrors.Error(
                     $"Event table {tableId} was not found.",
-                    "TM_NOT_FOUND"));
+                    TimeErrors.NotFound));
             }
 
             var normalizedLimit = TimePaging.Normalize(limit);
@@ -388,7 +388,7 @@ internal sealed class InMemoryTimeSession : ITimeSession
         {
             return Result.Error<TimeEventField>(TimeErrors.Error(
                 $"Event table {tableId} was not found.",
-                "TM_NOT_FOUND"));
+                TimeErrors.NotFound));
         }
 
         // The ordinal is unsigned, so a single upper-bound check covers the whole valid range.
@@ -396,7 +396,7 @@ internal sealed class InMemoryTimeSession : ITimeSession
         {
             return Result.Error<TimeEventField>(TimeErrors.Error(
                 $"Field ordinal {fieldOrdinal} is out of range.",
-                "TM_INVALID_ARGUMENT"));
+                TimeErrors.InvalidArgument));
         }
 
         var field = schema.Fields[fieldOrdinal];
@@ -404,7 +404,7 @@ internal sealed class InMemoryTimeSession : ITimeSession
         {
             return Result.Error<TimeEventField>(TimeErrors.Error(
                 $"Field '{field.Name}' does not have index kind {requiredKind}.",
-                "TM_INVALID_ARGUMENT"));
+                TimeErrors.InvalidArgument));
         }
 
         return Result.Success(field);
@@ -416,7 +416,7 @@ internal sealed class InMemoryTimeSession : ITimeSession
         {
             return Result.Error(TimeErrors.Error(
                 "Sample value must be a finite IEEE-754 number.",
-                "TM_INVALID_ARGUMENT"));
+                TimeErrors.InvalidArgument));
         }
 
         return Result.Success();
@@ -430,14 +430,14 @@ internal sealed class InMemoryTimeSession : ITimeSession
         {
             return Result.Error(TimeErrors.Error(
                 "Table name is required.",
-                "TM_INVALID_ARGUMENT"));
+                TimeErrors.InvalidArgument));
         }
 
         if (schema.Fields is null || schema.Fields.Count == 0)
         {
             return Result.Error(TimeErrors.Error(
                 "Event table requires at least one field.",
-                "TM_INVALID_ARGUMENT"));
+                TimeErrors.InvalidArgument));
         }
 
         var seenNames = new HashSet<string>(StringComparer.Ordinal);
@@ -447,14 +447,14 @@ internal sealed class InMemoryTimeSession : ITimeSession
             {
                 return Result.Error(TimeErrors.Error(
                     "Field name is required.",
-                    "TM_INVALID_ARGUMENT"));
+                    TimeErrors.InvalidArgument));
             }
 
             if (!seenNames.Add(field.Name))
             {
                 return Result.Error(TimeErrors.Error(
                     $"Duplicate field name '{field.Name}'.",
-                    "TM_INVALID_ARGUMENT"));
+                    TimeErrors.InvalidArgument));
             }
         }
 

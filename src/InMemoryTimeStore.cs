@@ -30,7 +30,7 @@ public sealed class InMemoryTimeStore : ITimeStore
         {
             return Result.Error<ITimeSession>(TimeErrors.Error(
                 $"Time database '{key}' already exists.",
-                "TM_INVALID_ARGUMENT"));
+                TimeErrors.InvalidArgument));
         }
 
         // The store keeps sessions for its whole lifetime, and a session's Dispose does nothing.
@@ -40,7 +40,7 @@ public sealed class InMemoryTimeStore : ITimeStore
         {
             return Result.Error<ITimeSession>(TimeErrors.Error(
                 $"Time database '{key}' already exists.",
-                "TM_INVALID_ARGUMENT"));
+                TimeErrors.InvalidArgument));
         }
 
         return Result.Success<ITimeSession>(session);
@@ -58,7 +58,7 @@ public sealed class InMemoryTimeStore : ITimeStore
         {
             return Result.Error<ITimeSession>(TimeErrors.Error(
                 $"Time database '{key}' was not found.",
-                "TM_NOT_FOUND"));
+                TimeErrors.NotFound));
         }
 
         return Result.Success<ITimeSession>(session);
@@ -85,7 +85,7 @@ public sealed class InMemoryTimeStore : ITimeStore
         {
             return Result.Error<string>(TimeErrors.Error(
                 "Database path is required.",
-                "TM_INVALID_ARGUMENT"));
+                TimeErrors.InvalidArgument));
         }
 
         return Result.Success(databaseFilePath.Trim());
