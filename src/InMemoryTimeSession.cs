@@ -51,7 +51,7 @@ internal sealed class InMemoryTimeSession : ITimeSession
     {
         lock (_gate)
         {
-            var r = new TimeDoctorReport(
+            return Result.Success(new TimeDoctorReport(
                 Key,
                 string.Empty,
                 ActiveSeriesCount: _seriesIdByCanonicalKey.Count,
@@ -62,9 +62,7 @@ internal sealed class InMemoryTimeSession : ITimeSession
                 WalLengthBytes: 0,
                 MaxActiveSeries: _maxActiveSeries,
                 PrimaryFormatVersion: 0,
-                WalFormatVersion: 0);
-
-            return Result.Success(r);
+                WalFormatVersion: 0));
         }
     }
 
